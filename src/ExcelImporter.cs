@@ -1,0 +1,209 @@
+using MqCenCore;
+using MqUtilsNET;
+using System;
+using System.Data;
+using System.Data.OleDb;
+using System.Globalization;
+using System.IO;
+using ExcelDataReader;
+using VNDBUtils;
+
+namespace RecordImporter
+{
+	public class ExcelImporter
+	{
+		private const string EXT_XLSX = ".xlsx";
+		private const string EXT_XLS = ".xls";
+		private const string EXT_CSV = ".csv";
+
+		private MqCensusSessionCore _session;
+
+		public ExcelImporter(MqCensusSessionCore session)
+		{
+			_session = session;
+		}
+
+		/// <summary>
+		/// Only System-sourced files are read; other sources and unknown extensions return null.
+		/// </summary>
+		private DataTable GetSrcData(VNAttachment file, bool trimValues)
+		{
+			DataTable records = null;
+			try
+			{
+				if (file.Source == AttachmentSource.System)
+				{
+					// The .xlsx check must come before .xls, since the .xls check alone would also
+					// fail to separate them only if reordered with a looser test; EndsWith is
+					// case-sensitive, so ".XLSX" files are not read.
+					if (file.Name.EndsWith(EXT_XLSX))
+					{
+						records = GetSrcData_xlsx(file);
+					}
+					else if (file.Name.EndsWith(EXT_XLS))
+					{
+						records = GetSrcData_xls(file);
+					}
+					else if (file.Name.EndsWith(EXT_CSV))
+					{
+						records = GetSrcData_csv(file);
+					}
+				}
+
+				if (records != null)
+				{
+					if (trimValues)
+					{// Trim all  of the strings in the record set
+						records.TrimAllValues();
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				EventLog.LogError(ex);
+			}
+
+
+			return records;
+		}
+
+		private DataTable GetSrcData_xlsx(VNAttachment file)
+		{
+			DataTable records = null;
+			try
+			{
+				FileStream stream = File.Open(file.Path(ConfigurationItem.DtsFields.ImportFiles.GID), FileMode.Open, FileAccess.Read);
+				//Reads both binary and OpenXml Excel files
+				IExcelDataReader reader = ExcelReaderFactory.CreateReader(stream);
+				//Choose to treat the top row of each worksheet as headers
+				ExcelDataSetConfiguration config = new ExcelDataSetConfiguration()
+				{
+					ConfigureDataTable = _ => new ExcelDataTableConfiguration()
+					{
+						UseHeaderRow = true
+					}
+				};
+				//Read the spreadsheet in as a DataSet
+				DataSet dataSet = reader.AsDataSet(config);
+				if (dataSet != null)
+				{
+					// Only the first worksheet is imported; the other sheets are ignored.
+					records = dataSet.Tables[0];
+				}
+				// The stream is only closed on success; an exception leaves it open.
+				stream.Close();
+			}
+			catch (Exception ex)
+			{
+				EventLog.LogError(ex);
+			}
+
+			return records;
+		}
+
+		private DataTable GetSrcData_xls(VNAttachment file)
+		{
+			DataTable records = null;
+
+			try
+			{
+				// HDR=Yes makes the first row the column names, matching the header handling for
+				// .xlsx files.
+				OleDbConnection connection = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + file.Path(ConfigurationItem.DtsFields.ImportFiles.GID) + ";Extended Properties=\"Excel 8.0;IMEX=0;HDR=Yes\"");
+				connection.Open();
+
+				//Find 1st tab name
+				string firstSheetName = "Sheet1$";
+				DataTable userTables = connection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
+				if (userTables != null)
+				{
+					if (userTables.Rows.Count >= 0)
+					{
+						// Sheet order in the schema table decides which tab is treated as the
+						// first one.
+						firstSheetName = userTables.Rows[0]["TABLE_NAME"].ToString();
+					}
+				}
+
+				OleDbCommand cmd = new OleDbCommand("SELECT * FROM [" + firstSheetName + "]", connection);
+				OleDbDataAdapter da = new OleDbDataAdapter(cmd);
+
+				records = new DataTable();
+				// The current culture is used to parse values read from the sheet.
+				records.Locale = CultureInfo.CurrentCulture;
+				da.Fill(records);
+
+				connection.Close();
+			}
+			catch (Exception ex)
+			{
+				EventLog.LogError(ex);
+				// Any partial fill is discarded so callers see only null or a complete table.
+				records = null;
+			}
+			return records;
+		}
+
+		private DataTable GetSrcData_csv(VNAttachment file)
+		{
+			DataTable records = null;
+
+			try
+			{
+				records = CSV.CSVFileToDataSet(file.Path(ConfigurationItem.DtsFields.ImportFiles.GID), true);
+			}
+			catch (Exception ex)
+			{
+				EventLog.LogError(ex);
+			}
+
+			return records;
+		}
+
+		/// <summary>
+		/// Collects every .xlsx, .xls and .csv file in the folder for this rule; returns null, not
+		/// an empty collection, when none are found or the folder is missing.
+		/// </summary>
+		private VNAttachmentCollection GetFolderFiles(VNProject project, ImportRule rule)
+		{
+			VNAttachmentCollection attachments = null;
+
+			try
+			{
+				string[] EXTS = { EXT_XLSX, EXT_XLS, EXT_CSV };
+				VNAttachment attachment = new VNAttachment(project);
+				// The folder is derived from the rule ID, so each rule watches its own folder.
+				attachment.ID = rule.ID;
+				string folder = attachment.BasePath(ConfigurationItem.DtsFields.ImportFiles.GID);
+
+				if (Directory.Exists(folder))
+				{
+					EventLog.LogInformation("GetFolderFiles looking for files in " + folder, EventLog.EventLogLevel.Trace);
+					foreach (string ext in EXTS)
+					{
+						// The pattern "*.xls" also matches .xlsx files, so each .xlsx file is
+						// added twice.
+						foreach (string file in Directory.GetFiles(folder, "*" + ext))
+						{
+							attachment = new VNAttachment(project);
+							attachment.Name = file;
+							attachment.Source = AttachmentSource.System;
+							EventLog.LogInformation("Found " + file, EventLog.EventLogLevel.Trace);
+
+							if (attachments == null)
+								attachments = new VNAttachmentCollection(project);
+
+							attachments.Add(attachment);
+						}
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				EventLog.LogError(ex);
+			}
+
+			return attachments;
+		}
+	}
+}

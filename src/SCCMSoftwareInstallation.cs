@@ -1,0 +1,13 @@
+namespace RecordImporter
+{
+    /// <summary>
+    /// Has no members beyond an empty constructor.
+    /// </summary>
+    public class SCCMSoftwareInstallation
+    {
+        public SCCMSoftwareInstallation()
+        {
+
+        }
+    }
+}
