@@ -24,6 +24,44 @@ namespace RecordImporter
 		}
 
 		/// <summary>
+		/// Runs each due spreadsheet asset import rule over the files of its folder.
+		/// </summary>
+		public void ImportAssets()
+		{
+			try
+			{
+				VNProject project = _session.Projects.Get(VNProject.ProjTemplate.TMPLT_ASSETS);
+				foreach (ImportRule rule in ImportRuleCollection.Load(ImportRule.ImportEntityType.DTAssets, ImportRule.SourceSystemType.Excel, _session))
+				{
+					if (!rule.IsTimeToRun())
+						continue;
+
+					rule.InitializeImport();
+					VNAttachmentCollection files = GetFolderFiles(project, rule);
+					if (files != null)
+					{
+						foreach (VNAttachment file in files)
+						{
+							DataTable records = GetSrcData(file, true);
+							if (records != null)
+							{
+								ExcelAssetsDataConverter converter = new ExcelAssetsDataConverter();
+								converter.LoadAdditionalMappings(records, project, rule);
+								converter.ConvertAll(records, project, rule);
+								new AssetImportRule(_session, rule).Import(records);
+							}
+						}
+					}
+					rule.FinalizeImport();
+				}
+			}
+			catch (Exception ex)
+			{
+				EventLog.LogError(ex);
+			}
+		}
+
+		/// <summary>
 		/// Only System-sourced files are read; other sources and unknown extensions return null.
 		/// </summary>
 		private DataTable GetSrcData(VNAttachment file, bool trimValues)
