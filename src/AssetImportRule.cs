@@ -163,10 +163,10 @@ namespace RecordImporter
                             prof.Start($"Processing computers to import from file {filePath}");
                             while (!rsSourceData.EOF)
                             {
-                                // compTotalProcessed counts only updated assets, and the check is
-                                // <=, so a limit of N allows up to N+1 updates. Rows that match no
-                                // asset never count toward the limit.
-                                if (compTotalProcessed <= maxCompPerFile || maxCompPerFile == 0)
+                                // compTotalProcessed counts only updated assets, so a limit of N
+                                // allows up to N updates. Rows that match no asset never count
+                                // toward the limit.
+                                if (compTotalProcessed < maxCompPerFile || maxCompPerFile == 0)
                                 {
                                     FieldValueCollection assetFldValues = projAssets.FieldValuesToSave();
 

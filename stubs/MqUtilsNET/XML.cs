@@ -1,6 +1,7 @@
 // Stand-in for the host product's MqUtilsNET ADO XML helpers: saves and loads a recordset in
 // ADO's XML persistence format (an s:Schema of the columns, then one z:row per record in rs:data).
 using System.Collections.Generic;
+using System.IO;
 using System.Xml;
 using ADODB;
 
@@ -16,7 +17,8 @@ namespace MqUtilsNET
         public static void RecordsetToADOXML(Recordset recordset, string path)
         {
             var settings = new XmlWriterSettings { Indent = true };
-            using (XmlWriter w = XmlWriter.Create(path, settings))
+            using (var stream = File.Create(path))
+            using (XmlWriter w = XmlWriter.Create(stream, settings))
             {
                 w.WriteStartElement("xml");
                 w.WriteAttributeString("xmlns", "s", null, NsS);
@@ -68,7 +70,8 @@ namespace MqUtilsNET
         public static Recordset ADOXMLToRecordset(string path)
         {
             var doc = new XmlDocument();
-            doc.Load(path);
+            using (var stream = File.OpenRead(path))
+                doc.Load(stream);
             var ns = new XmlNamespaceManager(doc.NameTable);
             ns.AddNamespace("s", NsS);
             ns.AddNamespace("rs", NsRs);
