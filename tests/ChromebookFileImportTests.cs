@@ -107,7 +107,7 @@ namespace RecordImporter.Tests
         }
 
         [Fact]
-        public void ObjectsToRecordset_ConvertsValueTypes_AppliesTheConverter_AndAddsTheAdditionalFieldValues()
+        public void ConvertToXML_ConvertsValueTypes_AppliesTheConverter_AndAddsTheAdditionalFieldValues()
         {
             var devices = new List<Device>
             {
@@ -118,14 +118,14 @@ namespace RecordImporter.Tests
             var converter = new DeviceConverter { AdditionalFieldValues = new FieldValueCollection(Assets) };
             converter.AdditionalFieldValues.Add(Asset.DtsFields.IntegrationSource, 20);
 
-            Recordset rs = converter.ObjectsToRecordset(devices, new[] { Asset.DtsFields.IntegrationSource.Name }, converter.AdditionalFieldValues);
+            converter.ConvertToXML(devices, new ExtDataConversionParams { AdditionalFields = new[] { Asset.DtsFields.IntegrationSource.Name }, OutputFolderPath = Folder, OutputFileName = "devices.xml" });
 
+            Recordset rs = MqUtilsNET.XML.ADOXMLToRecordset(Path.Combine(Folder, "devices.xml"));
             Assert.Equal(2, rs.RecordCount);
-            rs.MoveFirst();
             string[] columns = { "nIntegrationSource", "tSID", "DeviceId", "SerialNumber", "Tags", "Enrolled", "Count", "Active" };
-            Assert.Equal(new object[] { 20, "D-1", "D-1", "SN-1", "first", new DateTime(2026, 3, 4).ToShortDateString(), "7", "" }, columns.Select(c => rs.Fields[c].Value));
+            Assert.Equal(new object[] { "20", "D-1", "D-1", "SN-1", "first", new DateTime(2026, 3, 4).ToShortDateString(), "7", "" }, columns.Select(c => rs.Fields[c].Value));
             rs.MoveNext();
-            Assert.Equal(new object[] { 20, "D-3", "D-3", "SN-3", "" }, columns.Take(5).Select(c => rs.Fields[c].Value));
+            Assert.Equal(new object[] { "20", "D-3", "D-3", "SN-3", "" }, columns.Take(5).Select(c => rs.Fields[c].Value));
         }
     }
 }

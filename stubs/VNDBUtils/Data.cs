@@ -119,7 +119,7 @@ namespace VNDBUtils
 
     public class VNDataStore
     {
-        public enum DataStoreType { DATA_STORE_TYPE_CENSUS, DATA_STORE_TYPE_IMPORT }
+        public enum DataStoreType { DATA_STORE_TYPE_IMPORT }
 
         /// <summary>The store's tables by name, e.g. tblFieldMap_ImpRule.</summary>
         public DataSet Tables { get; } = new DataSet();
