@@ -6,8 +6,8 @@ using System.Collections.Generic;
 
 namespace ADODB
 {
-    public enum CursorLocationEnum { adUseServer = 2, adUseClient = 3 }
-    public enum CursorTypeEnum { adOpenUnspecified = -1, adOpenForwardOnly = 0, adOpenKeyset = 1 }
+    public enum CursorLocationEnum { adUseClient = 3 }
+    public enum CursorTypeEnum { adOpenUnspecified = -1, adOpenKeyset = 1 }
     public enum LockTypeEnum { adLockUnspecified = -1, adLockOptimistic = 3 }
     public enum DataTypeEnum { adVarWChar = 202 }
     public enum FieldAttributeEnum { adFldUnspecified = -1 }

@@ -16,8 +16,6 @@ namespace Google.Apis.Admin.Directory.directory_v1.Data
         public string OrgUnitPath { get; set; }
         public string Model { get; set; }
         public string Status { get; set; }
-        public string MacAddress { get; set; }
-        public string OsVersion { get; set; }
         public string AnnotatedAssetId { get; set; }
         public string AnnotatedLocation { get; set; }
         public string AnnotatedUser { get; set; }
@@ -90,8 +88,8 @@ namespace Google.Apis.Admin.Directory.directory_v1
 
         public class ListRequest
         {
-            public enum OrderByEnum { AnnotatedLocation, AnnotatedUser, LastSync, Notes, SerialNumber, Status }
-            public enum ProjectionEnum { BASIC, FULL }
+            public enum OrderByEnum { SerialNumber }
+            public enum ProjectionEnum { FULL }
             public enum SortOrderEnum { ASCENDING, DESCENDING }
 
             private readonly DirectoryService _service;

@@ -19,12 +19,9 @@ namespace Microsoft.Graph
 
     public class ServiceException : Exception
     {
-        public ServiceException(HttpStatusCode statusCode, string message) : base(message)
+        public ServiceException(HttpStatusCode statusCode, string message) : base((int)statusCode + " " + statusCode + ": " + message)
         {
-            StatusCode = statusCode;
         }
-
-        public HttpStatusCode StatusCode { get; }
     }
 
     public class DirectoryObject

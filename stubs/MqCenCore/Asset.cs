@@ -9,7 +9,7 @@ namespace MqCenCore
 {
     public class Asset
     {
-        public enum SourceType { Manual = 0, External_Import = 1, ORS = 2, Google = 3 }
+        public enum SourceType { External_Import = 1, ORS = 2, Google = 3 }
 
         public static class DtsFields
         {
