@@ -3,6 +3,7 @@
 // The example and the tests fill it with plain constructors and collections.
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using VNDBUtils;
 
 namespace MqCenCore
@@ -29,6 +30,12 @@ namespace MqCenCore
             var builtin = new FieldValueCollection(Projects.GetUsersProject());
             builtin.Add(UserAccount.DtsFields.UserName, UserAccount.BuiltinUsers.Assigned_to_Location.Name);
             Projects.GetUsersProject().Records.Add(builtin, UserAccount.BuiltinUsers.Assigned_to_Location.ID);
+        }
+
+        /// <summary>The next free ID after the given ones: one more than the highest, or 1.</summary>
+        public static int NextID(IEnumerable<int> ids)
+        {
+            return ids.DefaultIfEmpty(0).Max() + 1;
         }
 
         public string AttachmentsFolder { get; set; }

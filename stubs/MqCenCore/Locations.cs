@@ -43,7 +43,7 @@ namespace MqCenCore
             VNLocation match = Find(l => (parent == null || l.Parent == parent) && l.Aliases.Exists(a => string.Equals(a, value, StringComparison.OrdinalIgnoreCase)));
             if (match == null && create)
             {
-                match = new VNLocation { ID = Count == 0 ? 1 : this.Max(l => l.ID) + 1, Name = value, Parent = parent };
+                match = new VNLocation { ID = Census.NextID(this.Select(l => l.ID)), Name = value, Parent = parent };
                 Add(match);
             }
             return match;

@@ -110,7 +110,7 @@ namespace MqCenCore
         public int Create(UserAccountBase account)
         {
             var orgs = Census.Current.Organizations;
-            var org = new OrganizationAccount { ID = orgs.Count == 0 ? 1 : orgs.Max(o => o.ID) + 1, Name = account.Name };
+            var org = new OrganizationAccount { ID = Census.NextID(orgs.Select(o => o.ID)), Name = account.Name };
             orgs.Add(org);
             return org.ID;
         }
@@ -139,7 +139,7 @@ namespace MqCenCore
         public int Add(Role.Type kind, string name)
         {
             var roles = Census.Current.Roles;
-            var role = new Role { ID = roles.Count == 0 ? 1 : roles.Max(r => r.ID) + 1, Kind = kind, Name = name };
+            var role = new Role { ID = Census.NextID(roles.Select(r => r.ID)), Kind = kind, Name = name };
             roles.Add(role);
             return role.ID;
         }

@@ -100,7 +100,7 @@ namespace MqCenCore
         /// <summary>Creates a record with the values; the ID is the next free one unless given.</summary>
         public DtsRecord Add(FieldValueCollection values, int id = 0)
         {
-            var record = new DtsRecord(_project, id > 0 ? id : (Count == 0 ? 1 : this.Max(r => r.ID) + 1));
+            var record = new DtsRecord(_project, id > 0 ? id : Census.NextID(this.Select(r => r.ID)));
             Add(record);
             record.Update(values);
             return record;
