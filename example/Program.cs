@@ -204,6 +204,7 @@ namespace RecordImporter.Example
             token.Add(ConfigurationItem.DtsFields.AccessToken, "example-access-token");
             rule.DtsRecord.Update(token);
             census.ImportRules.Add(rule);
+            Directory.CreateDirectory(census.AttachmentsFolder);
             File.WriteAllText(census.LogonInfoFile, "User=importservice\nCenSessionFile=census.session\n");
 
             GraphTenant.SignedInUser = new Microsoft.Graph.User { Id = "service", DisplayName = "Import Service" };
