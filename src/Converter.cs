@@ -54,6 +54,7 @@ namespace RecordImporter
                         MqEventLog.LogInformation(field.Name + " is a " + field.Type.ToString(), EventLogLevel.Verbose);
 
                     XML.RecordsetToADOXML(recordset, xmlFilePath);
+                    recordset.Close();
                 }
             }
             catch (Exception e) { MqEventLog.LogError(e); }
@@ -73,13 +74,14 @@ namespace RecordImporter
                 {
                     recordset = ObjectsToRecordset(sourceCollectionObjects, conversionParams.AdditionalFields, this.AdditionalFieldValues);
 
-                    MqEventLog.LogInformation("recordset.RecordCount: " + recordset.RecordCount, EventLogLevel.LoggingLevel1);
-                    // No file is written when there are no records, so an existing output file is
-                    // left as it is.
-                    if (recordset.RecordCount != 0)
+                    MqEventLog.LogInformation("recordset.RecordCount: " + recordset?.RecordCount, EventLogLevel.LoggingLevel1);
+                    // No file is written when there are no records or the conversion failed, so an
+                    // existing output file is left as it is.
+                    if (recordset != null && recordset.RecordCount != 0)
                     {
                         XML.RecordsetToADOXML(recordset, xmlFilePath);
                     }
+                    recordset?.Close();
                 }
             }
             catch (Exception e) { MqEventLog.LogError(e); }
@@ -97,8 +99,8 @@ namespace RecordImporter
                 _sourceObjectType = typeof(T);
                 MqEventLog.LogInformation("Converting objects from type:" + _sourceObjectType.Name, EventLogLevel.Verbose);
 
-                // An empty or null list returns a null recordset. The callers must handle that,
-                // and ConvertToXML reads RecordCount right after this call.
+                // An empty or null list returns a null recordset, and so does a conversion that
+                // fails partway; the callers must handle that.
                 if (sourceCollectionObjects != null && sourceCollectionObjects.Count > 0)
                 {
                     // Columns come from the runtime type of the first object. Later objects are
@@ -119,7 +121,7 @@ namespace RecordImporter
                     MqEventLog.LogInformation("No objects in the collection of " + _sourceObjectType, EventLogLevel.Verbose);
                 }
             }
-            catch (Exception e) { MqEventLog.LogError(e); }
+            catch (Exception e) { MqEventLog.LogError(e); recordset = null; }
 
             return recordset;
         }

@@ -201,9 +201,9 @@ namespace RecordImporter
 			if (list.Count > 0)
 			{
 				//Cast the collection to a generic collection of values and get the 1st item
-				var item = ((IEnumerable<object>)property.GetValue(obj)).FirstOrDefault();
+				var item = list.Cast<object>().FirstOrDefault();
 				//Attempt to cast it into a string and get the value if it can be cast into a string
-				if (TryCast(item, out result))
+				if (TryCast(item, out string itemString))
 				{
 					result = item.ToString();
 				}

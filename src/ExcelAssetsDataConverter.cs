@@ -8,7 +8,7 @@ namespace RecordImporter
 {
 	/// <summary>
 	/// Replaces display values in asset rows with record IDs for location, asset type and allocated
-	/// person, in place in the DataTable.
+	/// person, in place in the DataTable. A mapped column that the table lacks is skipped.
 	/// </summary>
 	internal class ExcelAssetsDataConverter : ExcelDataConverter
 	{
@@ -47,7 +47,7 @@ namespace RecordImporter
 								{
 									locVal = loc.ID.ToString();
 									var allocatedMappedField = rule.MappedFields.Where(f => f.FieldID == Asset.DtsFields.Allocated_To_Person.ID).FirstOrDefault();
-									if (allocatedMappedField != null)
+									if (allocatedMappedField != null && VNDBUtils.VNDataRow.ColumnExists(record, allocatedMappedField.ExternalFieldName))
 									{
 										var allocatedVal = VNDBUtils.VNDataRow.Get(record, allocatedMappedField.ExternalFieldName);
 										// An asset with a resolved location and no person, or the
@@ -69,7 +69,7 @@ namespace RecordImporter
 
 						//Asset Type
 						var assetTypeMappedField = rule.MappedFields.Where(f => f.FieldID == Asset.DtsFields.AssetType.ID).FirstOrDefault();
-						if (assetTypeMappedField != null)
+						if (assetTypeMappedField != null && VNDBUtils.VNDataRow.ColumnExists(record, assetTypeMappedField.ExternalFieldName))
 						{
 							EventLog.LogInformation("ExcelAssetsDataConverter.ConvertAll Before convert, asset type value = " + record[assetTypeMappedField.ExternalFieldName].IfNull());
 							var assetTypeVal = VNDBUtils.VNDataRow.Get(record, assetTypeMappedField.ExternalFieldName);
@@ -89,7 +89,7 @@ namespace RecordImporter
 
 						//Allocated To person
 						var allocatedMappedField2 = rule.MappedFields.Where(f => f.FieldID == Asset.DtsFields.Allocated_To_Person.ID).FirstOrDefault();
-						if (allocatedMappedField2 != null)
+						if (allocatedMappedField2 != null && VNDBUtils.VNDataRow.ColumnExists(record, allocatedMappedField2.ExternalFieldName))
 						{
 							EventLog.LogInformation("ExcelAssetsDataConverter.ConvertAll Before convert, allocated to person value = " + record[allocatedMappedField2.ExternalFieldName].IfNull());
 							var allocatedVal = VNDBUtils.VNDataRow.Get(record, allocatedMappedField2.ExternalFieldName);
@@ -122,9 +122,10 @@ namespace RecordImporter
 			}
 			catch (Exception ex)
 			{
-				// One exception ends conversion of all remaining rows; rows already processed stay
-				// converted.
+				// One exception ends conversion of all remaining rows, and it is passed on so that
+				// the caller does not import a partly converted table.
 				EventLog.LogError(ex);
+				throw;
 			}
 		}
 	}

@@ -45,10 +45,18 @@ namespace RecordImporter
 							DataTable records = GetSrcData(file, true);
 							if (records != null)
 							{
-								ExcelAssetsDataConverter converter = new ExcelAssetsDataConverter();
-								converter.LoadAdditionalMappings(records, project, rule);
-								converter.ConvertAll(records, project, rule);
-								new AssetImportRule(_session, rule).Import(records);
+								// A file whose rows fail to convert is not imported; the other files are.
+								try
+								{
+									ExcelAssetsDataConverter converter = new ExcelAssetsDataConverter();
+									converter.LoadAdditionalMappings(records, project, rule);
+									converter.ConvertAll(records, project, rule);
+									new AssetImportRule(_session, rule).Import(records);
+								}
+								catch (Exception ex)
+								{
+									EventLog.LogError(ex);
+								}
 							}
 						}
 					}
@@ -71,18 +79,16 @@ namespace RecordImporter
 			{
 				if (file.Source == AttachmentSource.System)
 				{
-					// The .xlsx check must come before .xls, since the .xls check alone would also
-					// fail to separate them only if reordered with a looser test; EndsWith is
-					// case-sensitive, so ".XLSX" files are not read.
-					if (file.Name.EndsWith(EXT_XLSX))
+					// Extensions are matched without regard to case, so ".XLSX" files are read too.
+					if (file.Name.EndsWith(EXT_XLSX, StringComparison.OrdinalIgnoreCase))
 					{
 						records = GetSrcData_xlsx(file);
 					}
-					else if (file.Name.EndsWith(EXT_XLS))
+					else if (file.Name.EndsWith(EXT_XLS, StringComparison.OrdinalIgnoreCase))
 					{
 						records = GetSrcData_xls(file);
 					}
-					else if (file.Name.EndsWith(EXT_CSV))
+					else if (file.Name.EndsWith(EXT_CSV, StringComparison.OrdinalIgnoreCase))
 					{
 						records = GetSrcData_csv(file);
 					}
@@ -108,9 +114,10 @@ namespace RecordImporter
 		private DataTable GetSrcData_xlsx(VNAttachment file)
 		{
 			DataTable records = null;
+			FileStream stream = null;
 			try
 			{
-				FileStream stream = File.Open(file.Path(ConfigurationItem.DtsFields.ImportFiles.GID), FileMode.Open, FileAccess.Read);
+				stream = File.Open(file.Path(ConfigurationItem.DtsFields.ImportFiles.GID), FileMode.Open, FileAccess.Read);
 				//Reads both binary and OpenXml Excel files
 				IExcelDataReader reader = ExcelReaderFactory.CreateReader(stream);
 				//Choose to treat the top row of each worksheet as headers
@@ -128,12 +135,13 @@ namespace RecordImporter
 					// Only the first worksheet is imported; the other sheets are ignored.
 					records = dataSet.Tables[0];
 				}
-				// The stream is only closed on success; an exception leaves it open.
+				// The stream is closed here on success, and in the catch below on failure.
 				stream.Close();
 			}
 			catch (Exception ex)
 			{
 				EventLog.LogError(ex);
+				stream?.Close();
 			}
 
 			return records;
@@ -142,12 +150,13 @@ namespace RecordImporter
 		private DataTable GetSrcData_xls(VNAttachment file)
 		{
 			DataTable records = null;
+			OleDbConnection connection = null;
 
 			try
 			{
 				// HDR=Yes makes the first row the column names, matching the header handling for
 				// .xlsx files.
-				OleDbConnection connection = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + file.Path(ConfigurationItem.DtsFields.ImportFiles.GID) + ";Extended Properties=\"Excel 8.0;IMEX=0;HDR=Yes\"");
+				connection = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + file.Path(ConfigurationItem.DtsFields.ImportFiles.GID) + ";Extended Properties=\"Excel 8.0;IMEX=0;HDR=Yes\"");
 				connection.Open();
 
 				//Find 1st tab name
@@ -155,7 +164,7 @@ namespace RecordImporter
 				DataTable userTables = connection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
 				if (userTables != null)
 				{
-					if (userTables.Rows.Count >= 0)
+					if (userTables.Rows.Count > 0)
 					{
 						// Sheet order in the schema table decides which tab is treated as the
 						// first one.
@@ -176,6 +185,7 @@ namespace RecordImporter
 			catch (Exception ex)
 			{
 				EventLog.LogError(ex);
+				connection?.Close();
 				// Any partial fill is discarded so callers see only null or a complete table.
 				records = null;
 			}
@@ -219,10 +229,12 @@ namespace RecordImporter
 					EventLog.LogInformation("GetFolderFiles looking for files in " + folder, EventLog.EventLogLevel.Trace);
 					foreach (string ext in EXTS)
 					{
-						// The pattern "*.xls" also matches .xlsx files, so each .xlsx file is
-						// added twice.
+						// The pattern "*.xls" also matches .xlsx files on Windows, so a file is
+						// only taken when its extension is the one searched for.
 						foreach (string file in Directory.GetFiles(folder, "*" + ext))
 						{
+							if (!Path.GetExtension(file).Equals(ext, StringComparison.OrdinalIgnoreCase))
+								continue;
 							attachment = new VNAttachment(project);
 							attachment.Name = file;
 							attachment.Source = AttachmentSource.System;

@@ -356,7 +356,9 @@ namespace RecordImporter
 			}
 			catch (Exception objException)
 			{
+				// Passed on, so that the caller updates no asset with partly loaded data.
 				MqEventLog.LogError(objException);
+				throw;
 			}
 		}
 

@@ -7,6 +7,7 @@ using MqUtilsNET;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using static MqUtilsNET.MqEventLog;
 
@@ -26,9 +27,9 @@ namespace RecordImporter
 
         /// <summary>
         /// Pages through the group's members and syncs each page into the census, adding every
-        /// imported user to the given internal group.
+        /// imported user to the given internal group. A cancelled import stops before its next page.
         /// </summary>
-        public async Task ImportUsers(Microsoft.Graph.Group group, string addToInternalGroup)
+        public async Task ImportUsers(Microsoft.Graph.Group group, string addToInternalGroup, CancellationToken cancel)
         {
             try
             {
@@ -43,7 +44,7 @@ namespace RecordImporter
 
                 membersPage = await _graphSvcClient.Groups[group.Id].Members.Request().Select(Properties).GetAsync();
 
-                while (membersPage != null)
+                while (membersPage != null && !cancel.IsCancellationRequested)
                 {
                     MqEventLog.LogInformation(@"MSGraphGroupImporter, GetAzureUsers: there are " + membersPage.Count + " to import from group: '" + group.DisplayName + "'", m_logEvents: EventLogLevel.Information, sMethod: "ImportUsers");
 

@@ -4,6 +4,7 @@ using Microsoft.Graph;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 
 namespace RecordImporter
 {
@@ -65,7 +66,7 @@ namespace RecordImporter
                             MqEventLog.LogInformation($"GraphServiceClient was created. Interval in minutes: {importRule.ScheduledTask.IntervalInMinutes}\nLastRun: {importRule.ScheduledTask.LastRun}\nGroups to synchronize: {importRule.MappedGroups.List.Count}\nImport Rule: {importRule.ID}\nNow checking if we have access to Azure...");
                             // A small request for the signed-in identity is sent as a connection
                             // test before any group is touched.
-                            var meTask = graphClient.Me.Request().Select("id").GetAsync();
+                            var meTask = graphClient.Me.Request().Select("id,displayName").GetAsync();
                             // Waits at most 10 seconds; on timeout the rule is skipped and its
                             // import is neither initialized nor finalized.
                             if( meTask.Wait(10000) )
@@ -93,14 +94,14 @@ namespace RecordImporter
                         MqEventLog.LogInformation($"{callerName}: there are no import rules to execute", MqEventLog.EventLogLevel.Warning);
                     }
 
-                    // The session is closed only on the normal path; an exception jumps past this
-                    // line to the catch below.
+                    // On an exception the catch below closes the session instead.
                     _session.CloseSession();
                 }
             }
             catch( Exception ex )
             {
                 MqEventLog.LogError($"{callerName}: " + ex);
+                _session?.CloseSession();
             }
         }
 
@@ -124,15 +125,18 @@ namespace RecordImporter
                         // Only the first group whose display name matches is imported; any others
                         // with the same name are ignored.
                         var fromGroup = groupsColl[0];
-                        var impUsers = groupImporter.ImportUsers(fromGroup, mappedUserGroup.InternalName);
-                        // The wait only stops this method from waiting; the import task itself is
-                        // not cancelled and may still be running when the next group starts.
+                        var cancelImport = new CancellationTokenSource();
+                        var impUsers = groupImporter.ImportUsers(fromGroup, mappedUserGroup.InternalName, cancelImport.Token);
+                        // On timeout the import is cancelled and waited for: it stops after the page
+                        // in hand, before the next group or the finalize step starts.
                         if( impUsers.Wait(MAX_WAITING_IMPORT_USERS_FROM_GROUP) )
                         {
                             MqEventLog.LogInformation($"{callerName}: Finished getting Users from group {fromGroup.DisplayName}");
                         }
                         else
                         {
+                            cancelImport.Cancel();
+                            impUsers.Wait();
                             MqEventLog.LogWarning($"{callerName}: Timeout exceeded getting Users from group {fromGroup.DisplayName}");
                         }
                     }

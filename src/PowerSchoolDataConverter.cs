@@ -48,8 +48,8 @@ namespace RecordImporter
                     MqCenCore.DefaultValueField catDefault = rule.DefaultValues.Find(x => x.FieldID == MqCenCore.UserAccount.DtsFields.Category.ID);
                     if (catDefault != null)
                     {
-                        // The default is parsed as an int; a non-numeric default throws and the
-                        // whole table is left unconverted.
+                        // The default is parsed as an int; a non-numeric default throws, the table
+                        // is left unconverted and the caller gets the exception.
                         userCategory = (UserAccount.CategoryEnum)int.Parse(catDefault.DefaultValue);
                         if (userCategory == UserAccount.CategoryEnum.Student)
                         {
@@ -166,6 +166,7 @@ namespace RecordImporter
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                throw;
             }
         }
 

@@ -59,6 +59,21 @@ namespace RecordImporter.Tests
             Assert.Equal(new[] { 0, 3, 1 }, new[] { _rule.TotalAdded, _rule.TotalSynchronized, _rule.TotalErrors });
         }
 
+        [Fact]
+        public void ImportAssets_ConvertsEveryRowOfAFileThatLacksAMappedColumn()
+        {
+            Census.ImportRules.Add(_rule);
+            string folder = Path.Combine(Folder, ConfigurationItem.DtsFields.ImportFiles.GID, _rule.ID.ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "rooms.csv"), "External ID,Serial Number,Asset Type,Location\nX-5,SN-500,Laptop,North School\nX-6,SN-600,Printer,R101\n");
+
+            new ExcelImporter(Session).ImportAssets();
+
+            Assert.Equal(new[] { 2, 0, 0 }, new[] { _rule.TotalAdded, _rule.TotalSynchronized, _rule.TotalErrors });
+            Assert.Equal(new[] { "1", "1" }, new[] { AssetWith("SN-500").GetFieldValueS(Asset.DtsFields.Location), AssetWith("SN-500").GetFieldValueS(Asset.DtsFields.AssetType) });
+            Assert.Equal(new[] { "2", "3" }, new[] { AssetWith("SN-600").GetFieldValueS(Asset.DtsFields.Location), AssetWith("SN-600").GetFieldValueS(Asset.DtsFields.AssetType) });
+        }
+
         private DataRow ConvertRow(string location, string assetType, string person)
         {
             var table = new DataTable();

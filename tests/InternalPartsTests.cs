@@ -43,6 +43,7 @@ namespace RecordImporter.Tests
             Assert.Equal(new object[] { "s1042", "District\\North School", "jsmith", "3" }, students.Rows[0].ItemArray);
             Assert.Equal(new object[] { "", "District\\North School", "", "2" }, students.Rows[1].ItemArray);
             Assert.Equal(new object[] { "t1042", "old", "Smith", "2" }, ConvertPowerSchoolRows("2", null, new[] { "1042", "old", "Smith", "2" }).Rows[0].ItemArray);
+            Assert.Throws<System.FormatException>(() => ConvertPowerSchoolRows("Student", null, new[] { "1042", "old", "Smith", "2" }));
         }
 
         [Fact]

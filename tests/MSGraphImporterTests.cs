@@ -101,6 +101,23 @@ namespace RecordImporter.Tests
             Assert.Single(Users.Records);
         }
 
+        [Fact]
+        public void ADALTokenCache_KeepsOneEntryPerUser_AndReadsOnWhenItsEntryIsRemoved()
+        {
+            ApplicationDbContext.UserTokenCacheList = null;
+            var cache = new ADALTokenCache("user-1");
+            for (int i = 0; i < 2; i++)
+            {
+                cache.HasStateChanged = true;
+                cache.ReadItems();
+            }
+            Assert.Single(ApplicationDbContext.UserTokenCacheList);
+
+            ApplicationDbContext.UserTokenCacheList.Clear();
+            cache.ReadItems();
+            Assert.Empty(ApplicationDbContext.UserTokenCacheList);
+        }
+
         private DataRow Convert(IImportRecordConverter converter, MappedField mappedField, params object[] columnsAndValues)
         {
             var table = new DataTable();

@@ -61,12 +61,11 @@ namespace RecordImporter.Models
             }
             else // check whether the cache entry has been 
             {   // modified after you last read this cache
-                // FirstOrDefault returns null when the list has no entry for this user, and
-                // reading lastWrite from it then throws.
+                // With no entry left for this user, the in-memory copy is kept.
                 if (ApplicationDbContext.UserTokenCacheList
                     .Where(e => e.webUserUniqueId == User)
                     .Select(e => new { lastWrite = e.LastWrite })
-                    .FirstOrDefault().lastWrite > Cache.LastWrite)
+                    .FirstOrDefault()?.lastWrite > Cache.LastWrite)
                 {
                     // re-read the latest version of the cache entry if it's stale
                     Cache = ApplicationDbContext.UserTokenCacheList
@@ -83,8 +82,9 @@ namespace RecordImporter.Models
             // if state changed
             if (this.HasStateChanged)
             {
-                // A fresh object always has UserTokenCacheId 0, so the else branch never runs and
-                // every change appends another entry for the user.
+                // A fresh object always has UserTokenCacheId 0, so the else branch never runs; the
+                // user's earlier entry is removed first, so the list keeps one entry per user.
+                ApplicationDbContext.UserTokenCacheList.RemoveAll(c => c.webUserUniqueId == User);
                 Cache = new UserTokenCache
                 {
                     webUserUniqueId = User,

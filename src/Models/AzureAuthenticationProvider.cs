@@ -27,7 +27,7 @@ namespace RecordImporter.Models
         public AzureAuthenticationProvider(string clientId, string appKey, string aadInstance, string tenantID, string accessToken)
         {
             // With no accessToken supplied, the first request obtains one, which is then reused
-            // for the life of the provider.
+            // until it expires.
             ClientId = clientId;
             AppKey = appKey;
             AadInstance = aadInstance;
@@ -63,6 +63,11 @@ namespace RecordImporter.Models
         private string AccessToken = null;
 
         /// <summary>
+        /// When the obtained access token expires; a supplied token carries no expiry here.
+        /// </summary>
+        private DateTimeOffset AccessTokenExpiresOn = DateTimeOffset.MaxValue;
+
+        /// <summary>
         /// Authenticates the request to the MS Graph service.
         /// </summary>
         /// <param name="request">The http request sent to the graph service.</param>
@@ -91,17 +96,17 @@ namespace RecordImporter.Models
                 // its own default cache.
                 AuthenticationContext authenticationContext = new AuthenticationContext(authority, false); // an ADAL's AuthenticationContext
                 MqEventLog.LogInformation("Created new authentication context with token cache:" + tokenCache.Serialize() + "\nNow acquiring a token...");
-                if(string.IsNullOrWhiteSpace(AccessToken))
+                if(string.IsNullOrWhiteSpace(AccessToken) || AccessTokenExpiresOn <= DateTimeOffset.UtcNow)
                 {
                     // Client-credentials flow: an app-only token for Microsoft Graph, with no
                     // signed-in user involved.
                     AuthenticationResult authResult = await authenticationContext.AcquireTokenAsync("https://graph.microsoft.com/", credential);
                     MqEventLog.LogInformation("Got the acces token. \nNow adding it to the request...");
                     AccessToken = authResult.AccessToken;
+                    AccessTokenExpiresOn = authResult.ExpiresOn;
                 }
 
-                // A token stored once is sent as is on every later request; nothing here checks
-                // whether it has expired.
+                // A token obtained above is sent until it expires, then a new one is obtained.
                 request.Headers.Add("Authorization", "Bearer " + AccessToken);
                 MqEventLog.LogInformation("Finished. Client Id=" + ClientId + "\naadInstance=" + AadInstance + " tenantID=" + TenantID, MqEventLog.EventLogLevel.Extreme, "AuthenticateRequestAsync");
 
