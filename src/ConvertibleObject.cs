@@ -203,7 +203,7 @@ namespace RecordImporter
 				//Cast the collection to a generic collection of values and get the 1st item
 				var item = list.Cast<object>().FirstOrDefault();
 				//Attempt to cast it into a string and get the value if it can be cast into a string
-				if (TryCast(item, out string itemString))
+				if (TryCast(item, out string _))
 				{
 					result = item.ToString();
 				}
