@@ -9,7 +9,7 @@ namespace RecordImporter
 {
     class GoogleLocation
     {
-        public static LocationBase ComvertTo(UserLocation glocation, OrganizationAccount Organization)
+        public static LocationBase ConvertTo(UserLocation glocation, OrganizationAccount Organization)
         {
             LocationBase loc = new LocationBase();
             // The country comes from the organization account, not from the user's location.

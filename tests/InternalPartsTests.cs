@@ -82,14 +82,14 @@ namespace RecordImporter.Tests
         }
 
         [Fact]
-        public void GoogleLocation_ComvertTo_CopiesTheFields_ClearsADeskArea_AndTakesTheOrganizationCountry()
+        public void GoogleLocation_ConvertTo_CopiesTheFields_ClearsADeskArea_AndTakesTheOrganizationCountry()
         {
             var organization = new OrganizationAccount { Name = "District", Country = "Canada" };
 
-            LocationBase loc = GoogleLocation.ComvertTo(new UserLocation { Area = "Toronto", BuildingId = "B1", FloorName = "2", FloorSection = "East", DeskCode = "D7" }, organization);
+            LocationBase loc = GoogleLocation.ConvertTo(new UserLocation { Area = "Toronto", BuildingId = "B1", FloorName = "2", FloorSection = "East", DeskCode = "D7" }, organization);
 
             Assert.Equal(new[] { "Canada", "Toronto", "B1", "2", "East", "D7" }, new[] { loc.Country, loc.City, loc.Building_School, loc.Floor, loc.Room, loc.RoomSubLocation });
-            Assert.Equal("", GoogleLocation.ComvertTo(new UserLocation { Area = "DeSk" }, organization).City);
+            Assert.Equal("", GoogleLocation.ConvertTo(new UserLocation { Area = "DeSk" }, organization).City);
         }
     }
 }
