@@ -142,10 +142,10 @@ namespace RecordImporter
                         // Create the recordset
                         Recordset rsSourceData = XML.ADOXMLToRecordset(filePath);
 
-                        string fileProcesingPath = filePath + ".processing";
+                        string fileProcessingPath = filePath + ".processing";
                         // Renamed before any row is read, so a later scan for *.xml no longer
                         // picks this file up, even when processing stops partway through.
-                        System.IO.File.Move(filePath, fileProcesingPath);
+                        System.IO.File.Move(filePath, fileProcessingPath);
                         MqEventLog.LogInformation("Recordset loaded from file: " + filePath, EventLogLevel.Verbose);
 
                         int compTotalProcessed = 0;
@@ -234,8 +234,8 @@ namespace RecordImporter
                         // again by the *.xml scan.
                         if (maxCompPerFile == 0)
                         {
-                            MqEventLog.LogInformation($"Deleting file {fileProcesingPath}", EventLogLevel.LoggingLevel1);
-                            File.Delete(fileProcesingPath);
+                            MqEventLog.LogInformation($"Deleting file {fileProcessingPath}", EventLogLevel.LoggingLevel1);
+                            File.Delete(fileProcessingPath);
                         }
 
                         prof.Finish();

@@ -101,13 +101,13 @@ namespace RecordImporter
                             }
 
                             //teacher data field: look up the teacher by last name at schoolLocation and store the user name
-                            MappedField techerMF = rule.MappedFields.Where(f => f.FieldID == MqCenCore.UserAccount.DtsFields.Homeroom_Teacher.ID).FirstOrDefault();
-                            if (techerMF != null)
+                            MappedField teacherMF = rule.MappedFields.Where(f => f.FieldID == MqCenCore.UserAccount.DtsFields.Homeroom_Teacher.ID).FirstOrDefault();
+                            if (teacherMF != null)
                             {
                                 // The export holds the teacher's last name; it is replaced by the
                                 // user name of the first Teacher with that last name at this
                                 // school, or by an empty string when none is found.
-                                string val = MqCenUtils.IfNull(row[techerMF.ExternalFieldName]);
+                                string val = MqCenUtils.IfNull(row[teacherMF.ExternalFieldName]);
                                 if (val != "")
                                 {
                                     string teacher = "";
@@ -116,8 +116,8 @@ namespace RecordImporter
                                     {
                                         teacher = LookupTeacher(val, session, schoolLocation.ID);
                                     }
-                                    row[techerMF.ExternalFieldName] = teacher;
-                                    MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll, After convert, teacher value = " + MqCenUtils.IfNull(row[techerMF.ExternalFieldName]), m_logEvents: EventLogLevel.All, sMethod: "ConvertAll");
+                                    row[teacherMF.ExternalFieldName] = teacher;
+                                    MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll, After convert, teacher value = " + MqCenUtils.IfNull(row[teacherMF.ExternalFieldName]), m_logEvents: EventLogLevel.All, sMethod: "ConvertAll");
                                 }
                             }
 
