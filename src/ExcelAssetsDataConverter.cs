@@ -88,11 +88,11 @@ namespace RecordImporter
 						}
 
 						//Allocated To person
-						var allocatedMappedField2 = rule.MappedFields.Where(f => f.FieldID == Asset.DtsFields.Allocated_To_Person.ID).FirstOrDefault();
-						if (allocatedMappedField2 != null && VNDBUtils.VNDataRow.ColumnExists(record, allocatedMappedField2.ExternalFieldName))
+						var personMappedField = rule.MappedFields.Where(f => f.FieldID == Asset.DtsFields.Allocated_To_Person.ID).FirstOrDefault();
+						if (personMappedField != null && VNDBUtils.VNDataRow.ColumnExists(record, personMappedField.ExternalFieldName))
 						{
-							EventLog.LogInformation("ExcelAssetsDataConverter.ConvertAll Before convert, allocated to person value = " + record[allocatedMappedField2.ExternalFieldName].IfNull());
-							var allocatedVal = VNDBUtils.VNDataRow.Get(record, allocatedMappedField2.ExternalFieldName);
+							EventLog.LogInformation("ExcelAssetsDataConverter.ConvertAll Before convert, allocated to person value = " + record[personMappedField.ExternalFieldName].IfNull());
+							var allocatedVal = VNDBUtils.VNDataRow.Get(record, personMappedField.ExternalFieldName);
 							if (allocatedVal != "")
 							{
 								// The None macro, by name or ID, and any numeric value pass
@@ -114,8 +114,8 @@ namespace RecordImporter
 									}
 								}
 							}
-							record[allocatedMappedField2.ExternalFieldName] = allocatedVal;
-							EventLog.LogInformation("ExcelAssetsDataConverter.ConvertAll, After convert, allocated to person value = " + record[allocatedMappedField2.ExternalFieldName].IfNull());
+							record[personMappedField.ExternalFieldName] = allocatedVal;
+							EventLog.LogInformation("ExcelAssetsDataConverter.ConvertAll, After convert, allocated to person value = " + record[personMappedField.ExternalFieldName].IfNull());
 						}
 					}
 				}
