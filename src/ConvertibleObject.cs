@@ -212,14 +212,14 @@ namespace RecordImporter
 			return result;
 		}
 
-		private static bool TryCast<T>(object obj, out T result)
+		private static bool TryCast<TTarget>(object obj, out TTarget result)
 		{
-			if (obj is T)
+			if (obj is TTarget)
 			{
-				result = (T)obj;
+				result = (TTarget)obj;
 				return true;
 			}
-			result = default(T);
+			result = default(TTarget);
 			return false;
 		}
 
