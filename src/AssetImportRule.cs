@@ -103,14 +103,11 @@ namespace RecordImporter
                     // Oldest files first, ordered by creation time, so earlier exports are applied
                     // before later ones.
                     FileInfo[] files = di.GetFiles("*.xml").OrderBy(f => f.CreationTime).ToArray();
-                    int processed = 0;
                     for (int i = 0; i < files.Count(); i++)
                     {
-                        processed++;
-                        // processed counts every file, so with maxFiles > 0 only the oldest
-                        // maxFiles files are imported. The loop still walks the rest and skips
-                        // them, and 0 means no limit.
-                        if (processed <= maxFiles || maxFiles == 0)
+                        // With maxFiles > 0 only the oldest maxFiles files are imported. The loop
+                        // still walks the rest and skips them, and 0 means no limit.
+                        if (i < maxFiles || maxFiles == 0)
                         {
                             ImportFromFile(files[i].FullName, files[i].CreationTime, session, maxCompPerFile);
                         }
@@ -223,10 +220,9 @@ namespace RecordImporter
                             rsSourceData.Close();
                             prof.Stop();
 
-                            string[] assets = syncedAssetsList.ToArray();
                             MqEventLog.LogInformation(
                                 "Updated " + syncedAssetsList.Count +
-                                " assets with external ids:\n" + string.Join(", ", assets), EventLogLevel.LoggingLevel1);
+                                " assets with external ids:\n" + string.Join(", ", syncedAssetsList), EventLogLevel.LoggingLevel1);
                         }
 
                         // The .processing file is deleted only when there is no per-file limit.

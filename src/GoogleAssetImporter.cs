@@ -244,16 +244,12 @@ namespace RecordImporter
             , GoogleAssetDataConverter googleConverter
             , ProgressOfItemsProcessed importProgress)
         {
-            bool continueImporting = false;
             // This uses <= where AfterPageImport uses >=, so a page that begins exactly at the
             // limit is still imported.
             if (importProgress.TotalProcessed <= _maxToProcess || _maxToProcess == 0)
             {
-                if (!continueImporting)
-                {
-                    ImportPage_Chromebook(chromeDevicesPage.Chromeosdevices, googleConverter,
-                        importProgress);
-                }
+                ImportPage_Chromebook(chromeDevicesPage.Chromeosdevices, googleConverter,
+                    importProgress);
             }
         }
 
@@ -375,7 +371,7 @@ namespace RecordImporter
                         valueToImport = ((DateTime)valueToImport).ToShortDateString();
                         break;
                     case PropertyValueType.IntegerType:
-                        valueToImport = (int)valueToImport;
+                        // Integers are kept as they are.
                         break;
                     case PropertyValueType.StringType:
                         valueToImport = valueToImport.ToString();
@@ -499,7 +495,7 @@ namespace RecordImporter
 						}
 					}
 
-					MqEventLog.LogInformation($"Finished for Tenant:{this._importRule.TenantID}, total items processed: {processProgress.TotalProcessed}", MqEventLog.EventLogLevel.Verbose);;
+					MqEventLog.LogInformation($"Finished for Tenant:{this._importRule.TenantID}, total items processed: {processProgress.TotalProcessed}", MqEventLog.EventLogLevel.Verbose);
 				}
 				else
 					MqEventLog.LogInformation("The Google Directory Service is null", MqEventLog.EventLogLevel.Minimal);

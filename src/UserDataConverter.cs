@@ -149,9 +149,7 @@ namespace RecordImporter
         public bool ConvertSourceValueToDataRowColumn<T>(System.Data.DataRow convertedRow, PropertyInfo property, T sourceObject)
         {
             // Always returns false and leaves the row untouched.
-            bool ret = false;
-
-            return ret;
+            return false;
         }
 
         /// <summary>
@@ -162,9 +160,7 @@ namespace RecordImporter
         public bool ValidateAddDataRow<T>(T sourceObject)
         {
             // Always returns true, so every source record is accepted for adding.
-            bool ret = true;
-
-            return ret;
+            return true;
         }
 
         private void ConvertMappedField_ChoiceValue(DataColumn col, MappedDataRow record, MappedField mappedField)
