@@ -123,8 +123,8 @@ namespace RecordImporter
 						}
 					}
 
-					// Special characters are stripped from every value, including converter
-					// results, before anything is stored.
+					// Every value, converter results included, passes through
+					// RemoveSpecialCharacters, which returns it unchanged, before it is stored.
 					result = Converter.RemoveSpecialCharacters(result);
 
 					if (recordset.FieldExistsInRec(columnName))
