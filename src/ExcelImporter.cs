@@ -135,12 +135,13 @@ namespace RecordImporter
 					// Only the first worksheet is imported; the other sheets are ignored.
 					records = dataSet.Tables[0];
 				}
-				// The stream is closed here on success, and in the catch below on failure.
-				stream.Close();
 			}
 			catch (Exception ex)
 			{
 				EventLog.LogError(ex);
+			}
+			finally
+			{
 				stream?.Close();
 			}
 
@@ -179,15 +180,16 @@ namespace RecordImporter
 				// The current culture is used to parse values read from the sheet.
 				records.Locale = CultureInfo.CurrentCulture;
 				da.Fill(records);
-
-				connection.Close();
 			}
 			catch (Exception ex)
 			{
 				EventLog.LogError(ex);
-				connection?.Close();
 				// Any partial fill is discarded so callers see only null or a complete table.
 				records = null;
+			}
+			finally
+			{
+				connection?.Close();
 			}
 			return records;
 		}
